@@ -1,0 +1,118 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
+
+namespace BrabeRio.CSDataBase.Common
+{
+    /// <summary>
+    /// Static MD5 helpers. The string overloads hash the UTF-8 bytes and return 32 uppercase hex
+    /// characters with no separators. The file overload returns lowercase hex instead, so the two
+    /// forms do not compare equal without a case-insensitive match.
+    /// </summary>
+    public class CryptHelper
+    {
+        #region MD5加密
+        /// <summary>
+        /// MD5加密，返回大写结果
+        /// </summary>
+        /// <param name="text"></param>
+        /// <returns></returns>
+        public static string Md5(string text)
+        {
+            return Md5(text, Encoding.UTF8);
+        }
+
+        /// <summary>
+        /// MD5加密，返回大写结果
+        /// 支持大文件的MD5加密
+        /// </summary>
+        /// <param name="bytes"></param>
+        /// <returns></returns>
+        public static string Md5(byte[] bytes)
+        {
+            // The encoding argument is not used here; the bytes are hashed exactly as given.
+            return Md5ToBytes(bytes, Encoding.UTF8);
+        }
+
+        /// <summary>
+        /// MD5加密，返回大写结果
+        /// </summary>
+        /// <param name="text"></param>
+        /// <param name="enc"></param>
+        /// <returns></returns>
+        private static string Md5(string text, Encoding enc)
+        {
+            byte[] buffer = enc.GetBytes(text);
+            using (var my = new MD5CryptoServiceProvider())
+            {
+                byte[] computeBuffer = my.ComputeHash(buffer);
+                string md5 = BitConverter.ToString(computeBuffer);
+
+                // BitConverter gives "AB-CD-..." in uppercase; removing the dashes leaves 32
+                // characters for the 16-byte hash.
+                return md5.Replace("-", "");
+            }
+        }
+        /// <summary>
+        /// MD5加密，返回大写结果
+        /// 支持大文件的MD5加密
+        /// </summary>
+        /// <param name="bytes"></param>
+        /// <param name="enc"></param>
+        /// <returns></returns>
+        private static string Md5ToBytes(byte[] bytes, Encoding enc)
+        {
+            using (var my = new MD5CryptoServiceProvider())
+            {
+                byte[] computeBuffer = my.ComputeHash(bytes);
+                string md5 = BitConverter.ToString(computeBuffer);
+                return md5.Replace("-", "");
+            }
+        }
+
+        /// <summary>
+        /// MD5加密字符串，返回byte数组
+        /// </summary>
+        /// <param name="text"></param>
+        /// <returns></returns>
+        public static byte[] Md5Bytes(string text)
+        {
+            byte[] buffer = Encoding.UTF8.GetBytes(text);
+            using (var my = new MD5CryptoServiceProvider())
+            {
+                byte[] computeBuffer = my.ComputeHash(buffer);
+                // Returns the raw 16-byte digest, not hex text.
+                return computeBuffer;
+            }
+        }
+
+        public static string GetMD5HashFromFile(Stream fileName)
+        {
+            try
+            {
+                // This provider instance is not disposed here, unlike in the other helpers.
+                var md5 = new MD5CryptoServiceProvider();
+                byte[] retVal = md5.ComputeHash(fileName);
+                // Closes the caller's stream, so the caller cannot reuse it after this call.
+                fileName.Close();
+
+                var sb = new StringBuilder();
+                for (int i = 0; i < retVal.Length; i++)
+                {
+                    // "x2" gives lowercase two-digit hex, for example byte 10 becomes "0a".
+                    sb.Append(retVal[i].ToString("x2"));
+                }
+                return sb.ToString();
+            }
+            catch (Exception ex)
+            {
+                // Any failure is rethrown as a plain Exception carrying only the message; the
+                // original exception type and stack trace are lost.
+                throw new Exception("GetMD5HashFromFile() fail,error:" + ex.Message);
+            }
+        }
+        #endregion
+    }
+}
