@@ -31,6 +31,29 @@ namespace BrabeRio.CSDataBase
 
 
         /// <summary>
+        /// 散表表名：tableName + "_" + 分库号
+        /// </summary>
+        /// <param name="tableName"></param>
+        /// <param name="shardObject"></param>
+        /// <returns></returns>
+        public string GetTableShardNo(string tableName, object shardObject)
+        {
+            return $"{tableName}_{GetDbShardNo(shardObject)}";
+        }
+
+        /// <summary>
+        /// 按年分区表名：散表表名 + "_" + partitionObject (DateTime) 的年份 yyyy
+        /// </summary>
+        /// <param name="tableName"></param>
+        /// <param name="shardObject"></param>
+        /// <param name="partitionObject"></param>
+        /// <returns></returns>
+        public string GetTablePartitionNo(string tableName, object shardObject, object partitionObject)
+        {
+            return $"{GetTableShardNo(tableName, shardObject)}_{(DateTime)partitionObject:yyyy}";
+        }
+
+        /// <summary>
         /// 获取hashCode
         /// </summary>
         /// <param name="str"></param>

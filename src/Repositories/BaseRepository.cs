@@ -338,10 +338,23 @@ namespace BrabeRio.CSDataBase.Repositories
 
             QueryAction(() =>
             {
-                // The orderBy argument is ignored; results come back unsorted.
-                results = _repository.Where(predicate).ToList();
+                results = OrderByEach(_repository.Where(predicate), orderBy).ToList();
             });
             return results;
+        }
+
+        /// <summary>
+        /// 按数组中的每个字段依次排序（OrderBy，再 ThenBy）
+        /// </summary>
+        private static IQueryable<TEntity> OrderByEach(IQueryable<TEntity> query, Expression<Func<TEntity, object[]>> orderBy)
+        {
+            IOrderedQueryable<TEntity> ordered = null;
+            foreach (var key in ((NewArrayExpression)orderBy.Body).Expressions)
+            {
+                var keySelector = Expression.Lambda<Func<TEntity, object>>(key, orderBy.Parameters);
+                ordered = ordered == null ? query.OrderBy(keySelector) : ordered.ThenBy(keySelector);
+            }
+            return ordered ?? query;
         }
 
 
@@ -587,8 +600,7 @@ namespace BrabeRio.CSDataBase.Repositories
         /// <returns></returns>
         public async Task<IList<TEntity>> GetListAsync(Expression<Func<TEntity, bool>> predicate, Expression<Func<TEntity, object[]>> orderBy)
         {
-            // The orderBy argument is ignored here as well.
-            return await QueryActionAsync(async () => await _repository.Where(predicate).ToListAsync());
+            return await QueryActionAsync(async () => await OrderByEach(_repository.Where(predicate), orderBy).ToListAsync());
         }
         #endregion
     }

@@ -293,9 +293,9 @@ namespace BrabeRio.CSDataBase.Repositories
                 if (entry == null)
                     throw new ArgumentNullException(nameof(entry));
 
-                // This only rebinds the local parameter, so the entry passed in does not get these
-                // options.
-                entry = options;
+                entry.AbsoluteExpiration = options.AbsoluteExpiration;
+                entry.AbsoluteExpirationRelativeToNow = options.AbsoluteExpirationRelativeToNow;
+                entry.SlidingExpiration = options.SlidingExpiration;
 
                 //缓存的不为空再缓存
                 var result = func.Invoke(this);

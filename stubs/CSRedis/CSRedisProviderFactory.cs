@@ -1,0 +1,35 @@
+// Stand-in for the maker's BrabeRio.CSRedis provider factory, which can't be had: pub/sub over
+// CSRedisCore's CSRedisClient.
+using System;
+using BrabeRio.CSRedis.Interface;
+
+namespace BrabeRio.CSRedis
+{
+    /// <summary>
+    /// Redis pub/sub over one CSRedisClient, from a connection string such as "127.0.0.1:6379".
+    /// </summary>
+    public class CSRedisProviderFactory : IRedisProviderFactory, IRedisSubscriberProvider
+    {
+        private readonly global::CSRedis.CSRedisClient _client;
+
+        public CSRedisProviderFactory(string connectionString)
+        {
+            _client = new global::CSRedis.CSRedisClient(connectionString);
+        }
+
+        public IRedisSubscriberProvider CreateSubscriberProvider()
+        {
+            return this;
+        }
+
+        public void Subscribe(string channel, Action<string, global::CSRedis.CSRedisClient.SubscribeMessageEventArgs> handler)
+        {
+            _client.Subscribe((channel, message => handler(message.Channel, message)));
+        }
+
+        public void Publish(string channel, string message)
+        {
+            _client.Publish(channel, message);
+        }
+    }
+}
