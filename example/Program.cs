@@ -29,7 +29,7 @@ using var host = new HostBuilder().ConfigureServices(services =>
     new DataBaseStartUp().ConfigureServices(services);
     services.AddMemoryCache();
     services.AddStackExchangeRedisCache(options => options.Configuration = redis);
-    services.AddSingleton<IRedisProviderFactory>(new CSRedisProviderFactory(redis));
+    services.AddSingleton<IRedisProviderFactory>(_ => new CSRedisProviderFactory(redis));
 }).Build();
 App.RootServices = host.Services;
 await host.StartAsync();
@@ -70,7 +70,7 @@ Console.WriteLine($"after the key change, memory cache holds {memoryKey}: {memor
 
 // A few MongoDB documents, and their second page of two.
 var articles = new BaseMongoDBCacheRepository<Article, ObjectId>(
-    new MongoDBRepository<Article, ObjectId>(new MongoClient("mongodb://127.0.0.1:27017").GetDatabase("example_" + Guid.NewGuid().ToString("N"))),
+    new MongoDBRepository<Article, ObjectId>(new MongoClient("mongodb://127.0.0.1:27017/?serverMonitoringMode=poll").GetDatabase("example_" + Guid.NewGuid().ToString("N"))),
     "example", memoryCache, redisCache, host.Services);
 articles.Insert(Enumerable.Range(1, 5).Select(rank => new Article { Title = $"article {rank}", Rank = rank }).ToList());
 var page = articles.GetPagedList(a => true, 2, 2, Builders<Article>.Sort.Ascending(a => a.Rank));

@@ -8,9 +8,10 @@ namespace BrabeRio.CSRedis
     /// <summary>
     /// Redis pub/sub over one CSRedisClient, from a connection string such as "127.0.0.1:6379".
     /// </summary>
-    public class CSRedisProviderFactory : IRedisProviderFactory, IRedisSubscriberProvider
+    public class CSRedisProviderFactory : IRedisProviderFactory, IRedisSubscriberProvider, IDisposable
     {
         private readonly global::CSRedis.CSRedisClient _client;
+        private IDisposable _subscription;
 
         public CSRedisProviderFactory(string connectionString)
         {
@@ -24,12 +25,17 @@ namespace BrabeRio.CSRedis
 
         public void Subscribe(string channel, Action<string, global::CSRedis.CSRedisClient.SubscribeMessageEventArgs> handler)
         {
-            _client.Subscribe((channel, message => handler(message.Channel, message)));
+            _subscription = _client.Subscribe((channel, message => handler(message.Channel, message)));
         }
 
         public void Publish(string channel, string message)
         {
             _client.Publish(channel, message);
+        }
+
+        public void Dispose()
+        {
+            _subscription?.Dispose();
         }
     }
 }

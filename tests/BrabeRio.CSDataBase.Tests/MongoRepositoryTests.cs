@@ -18,7 +18,7 @@ namespace BrabeRio.CSDataBase.Tests
 
     public static class Mongo
     {
-        public static readonly MongoClient Client = new MongoClient("mongodb://127.0.0.1:27017");
+        public static readonly MongoClient Client = new MongoClient("mongodb://127.0.0.1:27017/?serverMonitoringMode=poll");
 
         public static IMongoDBRepository<Article, ObjectId> NewArticles() => new MongoDBRepository<Article, ObjectId>(Client.GetDatabase("test_" + Guid.NewGuid().ToString("N")));
     }
