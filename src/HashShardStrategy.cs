@@ -68,9 +68,9 @@ namespace BrabeRio.CSDataBase
             // shard.
             byte[] srcBytes = Encoding.UTF8.GetBytes(str.Trim());
             int i = 0, n = srcBytes.Length;
-            // Consumes bytes two at a time while more than two remain; for 5 bytes the loop runs
+            // Consumes bytes two at a time while two or more remain; for 5 bytes the loop runs
             // twice and the tail step takes the last byte.
-            while (n > 2)
+            while (n >= 2)
             {
 
                 hash1 = ((hash1 << 5) + hash1 + (hash1 >> 27)) ^ srcBytes[i];
@@ -78,8 +78,7 @@ namespace BrabeRio.CSDataBase
 
                 i += 2; n -= 2;
             }
-            // With an odd byte count the leftover byte goes into hash1 only; with an even count of
-            // two or more, the last pair is left out.
+            // With an odd byte count the leftover byte goes into hash1 only.
             if (n > 0)
             {
                 hash1 = ((hash1 << 5) + hash1 + (hash1 >> 27)) ^ srcBytes[i];

@@ -92,8 +92,7 @@ namespace BrabeRio.CSDataBase.Common
         {
             try
             {
-                // This provider instance is not disposed here, unlike in the other helpers.
-                var md5 = new MD5CryptoServiceProvider();
+                using var md5 = new MD5CryptoServiceProvider();
                 byte[] retVal = md5.ComputeHash(fileName);
                 // Closes the caller's stream, so the caller cannot reuse it after this call.
                 fileName.Close();
@@ -108,6 +107,7 @@ namespace BrabeRio.CSDataBase.Common
             }
             catch (Exception ex)
             {
+                fileName?.Close();
                 // Any failure is rethrown as a plain Exception carrying only the message; the
                 // original exception type and stack trace are lost.
                 throw new Exception("GetMD5HashFromFile() fail,error:" + ex.Message);

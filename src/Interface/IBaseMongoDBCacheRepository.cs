@@ -32,7 +32,7 @@ namespace BrabeRio.CSDataBase.Interface
         /// <summary>
         /// Same as the two-argument overload, with caller-supplied entry settings.
         /// </summary>
-        T QueryActionToMemoryCache<T>(string key, Func<IBaseMongoDBRepository<TEntity, TKey>, T> func, ICacheEntry options);
+        T QueryActionToMemoryCache<T>(string key, Func<IBaseMongoDBRepository<TEntity, TKey>, T> func, MemoryCacheEntryOptions options);
 
         /// <summary>
         /// 先从本地缓存查, 没有读取数据库,做Redis缓存

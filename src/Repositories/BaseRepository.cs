@@ -37,7 +37,7 @@ namespace BrabeRio.CSDataBase.Repositories
         protected IRepository<TEntity, TDbContextLocator> _repository { get; set; }
 
         /// <summary>
-        /// Set by derived classes when the entity is marked for database sharding; it blocks sync
+        /// Set by derived classes when the entity is marked for database sharding; it blocks
         /// operations until a database has been chosen.
         /// </summary>
         protected bool IsDBShardStrategy = false;
@@ -389,12 +389,14 @@ namespace BrabeRio.CSDataBase.Repositories
         #region 异步
 
         /// <summary>
-        /// Unlike ExecAction, this logs and swallows errors and returns default. It also skips the
-        /// shard guard. For a Task-returning delegate, only errors thrown before its first await
+        /// Unlike ExecAction, this logs and swallows errors and returns default; the shard guard
+        /// still throws. For a Task-returning delegate, only errors thrown before its first await
         /// are caught.
         /// </summary>
         internal T ExecActionAsync<T>(Func<T> doAction)
         {
+            if (IsDBShardStrategy && !IsChangeFactory)
+                throw new Exception("The sub-database function has been enabled for this table,please use ExecuteByShardStrategyDBIdentity method");
             try
             {
 
@@ -471,10 +473,12 @@ namespace BrabeRio.CSDataBase.Repositories
 
 
         /// <summary>
-        /// Skips the shard guard and the no-tracking settings that QueryAction applies.
+        /// Skips the no-tracking settings that QueryAction applies, but not its shard guard.
         /// </summary>
         internal T QueryActionAsync<T>(Func<T> action)
         {
+            if (IsDBShardStrategy && !IsChangeFactory)
+                throw new Exception("The sub-database function has been enabled for this table,please use ExecuteByShardStrategyDBIdentity method");
             try
             {
                 return action.Invoke();

@@ -137,7 +137,7 @@ namespace BrabeRio.CSDataBase.Repositories
         /// <param name="func"><see cref="IRepository{TEntity, TDbContextLocator}"/></param>
         /// <param name="options">使用自定义配置</param>
         /// <returns></returns>
-        public virtual T QueryActionToMemoryCache<T>(string key, Func<IShardStrategyRepository<TEntity, TDbContextLocator>, T> func, ICacheEntry options)
+        public virtual T QueryActionToMemoryCache<T>(string key, Func<IShardStrategyRepository<TEntity, TDbContextLocator>, T> func, MemoryCacheEntryOptions options)
         {
             // Only the three expiration settings are copied from options; other settings such as
             // priority and size are not.
@@ -187,9 +187,11 @@ namespace BrabeRio.CSDataBase.Repositories
             if (func == null)
                 return;
 
-            // The action runs after the cache is cleared, so a read that races with it can cache
-            // the old value again.
+            // The entry is dropped again once the action has run, so a read that raced with it
+            // does not keep the old value.
             func.Invoke(this);
+            _memoryCache.Remove(newKey);
+            bus.Publish(CacheKeyChange, newKey);
 
         }
 
@@ -204,6 +206,8 @@ namespace BrabeRio.CSDataBase.Repositories
             if (func == null)
                 return default(T);
             var result = func.Invoke(this);
+            _memoryCache.Remove(newKey);
+            bus.Publish(CacheKeyChange, newKey);
             if (result != null)
                 return result;
 
@@ -257,6 +261,7 @@ namespace BrabeRio.CSDataBase.Repositories
                 return;
 
             func.Invoke(this);
+            _redisCache.Remove(newKey);
 
         }
 
@@ -268,6 +273,7 @@ namespace BrabeRio.CSDataBase.Repositories
             if (func != null)
             {
                 var result = func.Invoke(this);
+                _redisCache.Remove(newKey);
 
                 if (result != null)
                     return result;

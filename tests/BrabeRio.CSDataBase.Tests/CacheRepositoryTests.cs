@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using BrabeRio.CSDataBase.Interface;
 using Microsoft.Extensions.Caching.Distributed;
+using Microsoft.Extensions.Caching.Memory;
 using Xunit;
 
 namespace BrabeRio.CSDataBase.Tests
@@ -36,8 +37,7 @@ namespace BrabeRio.CSDataBase.Tests
         public void MemoryCacheTakesTheExpiryOfItsOptions()
         {
             var repository = NewRepository();
-            var options = Redis.NewMemoryCache().CreateEntry("options");
-            options.AbsoluteExpirationRelativeToNow = TimeSpan.FromMilliseconds(300);
+            var options = new MemoryCacheEntryOptions { AbsoluteExpirationRelativeToNow = TimeSpan.FromMilliseconds(300) };
 
             repository.QueryActionToMemoryCache("expiring", CountMembers, options);
             repository.QueryActionToMemoryCache("expiring", CountMembers, options);
@@ -59,7 +59,18 @@ namespace BrabeRio.CSDataBase.Tests
             Assert.Equal(2, repository.QueryActionToMemoryCache("exec", CountMembers));
 
             Assert.Equal(3, _calls);
-            Assert.True(Redis.Eventually(() => changes.Count(key => key == "TelvodexNetCore_Memory_Member_exec") == 2));
+            Assert.True(Redis.Eventually(() => changes.Count(key => key == "TelvodexNetCore_Memory_Member_exec") == 4));
+        }
+
+        [Fact]
+        public void AReadDuringTheExecActionDoesNotKeepTheOldValue()
+        {
+            var repository = NewRepository();
+
+            repository.ExecActionToMemoryCache("race", r => { repository.QueryActionToMemoryCache("race", CountMembers); r.Insert(new Member { Name = "Ann" }); });
+            Assert.Equal(1, repository.QueryActionToMemoryCache("race", CountMembers));
+            repository.ExecActionToRedisCache("race", r => { repository.QueryActionToRedisCache("race", CountMembers); return r.Insert(new Member { Name = "Bob" }); });
+            Assert.Equal(2, repository.QueryActionToRedisCache("race", CountMembers));
         }
 
         [Fact]

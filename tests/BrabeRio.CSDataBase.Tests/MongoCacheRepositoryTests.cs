@@ -50,6 +50,17 @@ namespace BrabeRio.CSDataBase.Tests
         }
 
         [Fact]
+        public void AReadDuringTheExecActionDoesNotKeepTheOldValue()
+        {
+            var repository = new ArticleCacheRepository(_articles, _baseKey);
+
+            repository.ExecActionToMemoryCache("race", r => { repository.QueryActionToMemoryCache("race", CountArticles); r.Insert(new Article { Title = "a" }); });
+            Assert.Equal(1, repository.QueryActionToMemoryCache("race", CountArticles));
+            repository.ExecActionToRedisCache("race", r => { repository.QueryActionToRedisCache("race", CountArticles); r.Insert(new Article { Title = "b" }); });
+            Assert.Equal(2, repository.QueryActionToRedisCache("race", CountArticles));
+        }
+
+        [Fact]
         public void RedisCacheServesAnotherInstanceUntilExec()
         {
             new ArticleCacheRepository(_articles, _baseKey).Insert(new Article { Title = "a" });

@@ -1,4 +1,5 @@
 using System;
+using System.Threading.Tasks;
 using BrabeRio.CSDataBase.BaseEntities;
 using BrabeRio.CSDataBase.Repositories;
 using Xunit;
@@ -51,12 +52,14 @@ namespace BrabeRio.CSDataBase.Tests
         }
 
         [Fact]
-        public void ShardedEntityRefusesSyncCallsUntilAShardIsChosen()
+        public async Task ShardedEntityRefusesCallsUntilAShardIsChosen()
         {
             var repository = new TestCacheRepository<ShardedMember>(_databases, Redis.NewMemoryCache(), "ShardRouting");
 
             Assert.Throws<Exception>(() => repository.Insert(new ShardedMember { Name = "Ann" }));
             Assert.Throws<Exception>(() => repository.Count(m => true));
+            await Assert.ThrowsAsync<Exception>(() => repository.InsertAsync(new ShardedMember { Name = "Ann" }));
+            await Assert.ThrowsAsync<Exception>(() => repository.CountAsync(m => true));
 
             repository.ExecuteByShardStrategyDBIdentity(1234, ShardStrategyTypeEnum.FromMemberId, r => r.Insert(new ShardedMember { Name = "Ann" }));
             Assert.Equal(1, repository.Count(m => m.Name == "Ann"));

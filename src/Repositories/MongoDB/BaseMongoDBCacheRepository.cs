@@ -129,7 +129,7 @@ namespace BrabeRio.CSDataBase.Repositories.MongoDB
         /// <param name="key"></param>
         /// <param name="func"></param>
         /// <returns></returns>
-        public virtual T QueryActionToMemoryCache<T>(string key, Func<IBaseMongoDBRepository<TEntity, TKey>, T> func, ICacheEntry options)
+        public virtual T QueryActionToMemoryCache<T>(string key, Func<IBaseMongoDBRepository<TEntity, TKey>, T> func, MemoryCacheEntryOptions options)
         {
 
             if (options == null) throw new ArgumentNullException(nameof(options));
@@ -176,10 +176,13 @@ namespace BrabeRio.CSDataBase.Repositories.MongoDB
             provider?.CreateSubscriberProvider().Publish(CacheKeyChange, key_);
 
             // The cache is cleared before func runs, so a failure in func still leaves the entry
-            // removed.
+            // removed; it is cleared again after func, so a read that raced with func does not keep
+            // the old value.
             if (func == null) return;
 
             func.Invoke(this);
+            _memoryCache.Remove(key_);
+            provider?.CreateSubscriberProvider().Publish(CacheKeyChange, key_);
 
         }
         #endregion
@@ -242,6 +245,7 @@ namespace BrabeRio.CSDataBase.Repositories.MongoDB
             if (func == null) return;
 
             func.Invoke(this);
+            _redisCache.Remove(key_);
         }
 
         /// <summary>

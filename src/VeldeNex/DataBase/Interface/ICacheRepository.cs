@@ -35,7 +35,7 @@ namespace VeldeNex.DataBase.Interface
         /// Same as the two-argument overload, with caller-supplied entry settings such as
         /// expiration.
         /// </summary>
-        T QueryActionToMemoryCache<T>(string key, Func<IShardStrategyRepository<TEntity, TDbContextLocator>, T> func, ICacheEntry options);
+        T QueryActionToMemoryCache<T>(string key, Func<IShardStrategyRepository<TEntity, TDbContextLocator>, T> func, MemoryCacheEntryOptions options);
 
         /// <summary>
         /// 先从本地缓存查, 没有读取数据库,做Redis缓存
