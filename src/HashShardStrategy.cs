@@ -11,7 +11,7 @@ namespace BrabeRio.CSDataBase
     public class HashShardStrategy : IShardStrategy
     {
         /// <summary>
-        /// Modulus for GetDbShardNo, so shard numbers fall in 0 to 9.
+        /// Modulus for the shard numbers of every lookup here, so they fall in 0 to 9.
         /// </summary>
         private int ShardBase = 10;
         /// <summary>
@@ -104,8 +104,7 @@ namespace BrabeRio.CSDataBase
             // Uses the last four bytes of the MD5 digest as an unsigned number, so the remainder
             // is always 0 to 9.
             uint num = BitConverter.ToUInt32(bytes, bytes.Length - 4);
-            string flagkey= $"telvodex_account_{num % 10}";
-            return  flagkey;
+            return $"telvodex_account_{num % ShardBase}";
         }
 
         /// <summary>
@@ -117,7 +116,7 @@ namespace BrabeRio.CSDataBase
         {
             // Convert.ToInt32 keeps a negative id's sign, so a negative member id gives a negative
             // suffix.
-            return $"telvodex_account_{Convert.ToInt32(shardObject) % 10}";
+            return $"telvodex_account_{Convert.ToInt32(shardObject) % ShardBase}";
         }
         /// <summary>
         /// 获取视界广告数据库编号
@@ -127,7 +126,7 @@ namespace BrabeRio.CSDataBase
         public string GetVisionAdImei2(object shardObject)
         {
             // Uses the same hash as GetDbShardNo, so a key maps to the same suffix here as there.
-            return $"vision_ad_{GetHashCode(shardObject.ToString()) % 10}";
+            return $"vision_ad_{GetHashCode(shardObject.ToString()) % ShardBase}";
         }
         /// <summary>
         /// 获取视界广告数据库名
@@ -146,7 +145,7 @@ namespace BrabeRio.CSDataBase
         public string GetMemberNumberShardNo(object shardObject)
         {
             // A negative number gives a negative suffix, as in GetMemberIdShardNo.
-            return $"vision_ad_{Convert.ToInt64(shardObject) % 10}";
+            return $"vision_ad_{Convert.ToInt64(shardObject) % ShardBase}";
         }
     }
 }
