@@ -33,7 +33,7 @@ namespace BrabeRio.CSDataBase.Common
         public static string Md5(byte[] bytes)
         {
             // The encoding argument is not used here; the bytes are hashed exactly as given.
-            return Md5ToBytes(bytes, Encoding.UTF8);
+            return Md5FromBytes(bytes, Encoding.UTF8);
         }
 
         /// <summary>
@@ -45,9 +45,9 @@ namespace BrabeRio.CSDataBase.Common
         private static string Md5(string text, Encoding enc)
         {
             byte[] buffer = enc.GetBytes(text);
-            using (var my = new MD5CryptoServiceProvider())
+            using (var md5Provider = new MD5CryptoServiceProvider())
             {
-                byte[] computeBuffer = my.ComputeHash(buffer);
+                byte[] computeBuffer = md5Provider.ComputeHash(buffer);
                 string md5 = BitConverter.ToString(computeBuffer);
 
                 // BitConverter gives "AB-CD-..." in uppercase; removing the dashes leaves 32
@@ -62,11 +62,11 @@ namespace BrabeRio.CSDataBase.Common
         /// <param name="bytes"></param>
         /// <param name="enc"></param>
         /// <returns></returns>
-        private static string Md5ToBytes(byte[] bytes, Encoding enc)
+        private static string Md5FromBytes(byte[] bytes, Encoding enc)
         {
-            using (var my = new MD5CryptoServiceProvider())
+            using (var md5Provider = new MD5CryptoServiceProvider())
             {
-                byte[] computeBuffer = my.ComputeHash(bytes);
+                byte[] computeBuffer = md5Provider.ComputeHash(bytes);
                 string md5 = BitConverter.ToString(computeBuffer);
                 return md5.Replace("-", "");
             }
@@ -80,22 +80,21 @@ namespace BrabeRio.CSDataBase.Common
         public static byte[] Md5Bytes(string text)
         {
             byte[] buffer = Encoding.UTF8.GetBytes(text);
-            using (var my = new MD5CryptoServiceProvider())
+            using (var md5Provider = new MD5CryptoServiceProvider())
             {
-                byte[] computeBuffer = my.ComputeHash(buffer);
                 // Returns the raw 16-byte digest, not hex text.
-                return computeBuffer;
+                return md5Provider.ComputeHash(buffer);
             }
         }
 
-        public static string GetMD5HashFromFile(Stream fileName)
+        public static string GetMD5HashFromFile(Stream fileStream)
         {
             try
             {
                 using var md5 = new MD5CryptoServiceProvider();
-                byte[] retVal = md5.ComputeHash(fileName);
+                byte[] retVal = md5.ComputeHash(fileStream);
                 // Closes the caller's stream, so the caller cannot reuse it after this call.
-                fileName.Close();
+                fileStream.Close();
 
                 var sb = new StringBuilder();
                 for (int i = 0; i < retVal.Length; i++)
@@ -107,7 +106,7 @@ namespace BrabeRio.CSDataBase.Common
             }
             catch (Exception ex)
             {
-                fileName?.Close();
+                fileStream?.Close();
                 // Any failure is rethrown as a plain Exception carrying only the message; the
                 // original exception type and stack trace are lost.
                 throw new Exception("GetMD5HashFromFile() fail,error:" + ex.Message);
