@@ -463,8 +463,7 @@ namespace BrabeRio.CSDataBase.Repositories.MongoDB
             return await QueryActionAsync<IList<TEntity>>(async () =>
             {
 
-                var list = await _mongoRepository.AsAsyncEnumerable(predicate);
-                return list;
+                return await _mongoRepository.AsAsyncEnumerable(predicate);
             });
         }
 
