@@ -11,7 +11,7 @@ namespace BrabeRio.CSDataBase
     public class HashShardStrategy : IShardStrategy
     {
         /// <summary>
-        /// Modulus for the shard numbers of every lookup here, so they fall in 0 to 9.
+        /// Modulus of every shard number computed here.
         /// </summary>
         private int ShardBase = 10;
         /// <summary>
